@@ -56,7 +56,7 @@ namespace Torvoza.Kingshop.Dal.Tests
         }
 
         /// <summary>
-        /// A shop, with its order whose EOrderID is "E-" and the order's id.
+        /// A shop and one order of it, whose EOrderID is "E-" and the order's id.
         /// </summary>
         private static void AddShopOrder(string customerID, int platformID, string retailOrderID, object thirdPlatformAutoID = null, string splitRetailOrderID = null)
         {

@@ -12,12 +12,12 @@ namespace Torvoza.Kingshop.Dal.JDSafe
     {
         #region 延签日志
 
-        private delegate int InsertJDSafeLogAysn(string className, string ksCustomer_ID, string user_id, string user_ip, string operationContent, DateTime operationTime, string order_ids, string ksServerUrl, string operationSql, string MacAddress);
+        private delegate int InsertJDSafeLogAsync(string className, string ksCustomer_ID, string user_id, string user_ip, string operationContent, DateTime operationTime, string order_ids, string ksServerUrl, string operationSql, string MacAddress);
 
         public int InsertJDSafeLog(string className, string ksCustomer_ID, string user_id, string user_ip, string operationContent, DateTime operationTime, string order_ids, string ksServerUrl, string operationSql, string MacAddress)
         {
-            InsertJDSafeLogAysn aysn = new InsertJDSafeLogAysn(SaveJDSafeLog);
-            aysn.BeginInvoke(className, ksCustomer_ID, user_id, user_ip, operationContent, operationTime, order_ids, ksServerUrl, operationSql, MacAddress, null, null);
+            InsertJDSafeLogAsync insertAsync = new InsertJDSafeLogAsync(SaveJDSafeLog);
+            insertAsync.BeginInvoke(className, ksCustomer_ID, user_id, user_ip, operationContent, operationTime, order_ids, ksServerUrl, operationSql, MacAddress, null, null);
             return 1;
         }
 

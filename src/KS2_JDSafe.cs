@@ -64,9 +64,8 @@ namespace Torvoza.Kingshop.Dal.JDSafe
                     database.AddInParameter(dbCmd, "ksServerUrl", DbType.AnsiString, ksServerUrl);
                     database.AddInParameter(dbCmd, "operationSql", DbType.AnsiString, operationSql);
                     database.AddInParameter(dbCmd, "MacAddress", DbType.AnsiString, MacAddress);
-                    int value = database.ExecuteNonQuery(dbCmd);
-                    int logID = ConvertService.ConvertToInt(database.GetParameterValue(dbCmd, "LogID"));
-                    return logID;
+                    database.ExecuteNonQuery(dbCmd);
+                    return ConvertService.ConvertToInt(database.GetParameterValue(dbCmd, "LogID"));
                 }
             }
             catch (Exception ex)
@@ -202,8 +201,7 @@ namespace Torvoza.Kingshop.Dal.JDSafe
                     database.AddInParameter(dbCmd, "IsUpload", DbType.Boolean, isUpload);
                     database.AddInParameter(dbCmd, "UploadTime", DbType.DateTime, uploadTime);
                     database.AddInParameter(dbCmd, "LogID", DbType.Int32, logID);
-                    int value = database.ExecuteNonQuery(dbCmd);
-                    return value;
+                    return database.ExecuteNonQuery(dbCmd);
                 }
             }
             catch (Exception ex)
@@ -227,8 +225,7 @@ namespace Torvoza.Kingshop.Dal.JDSafe
                 {
                     database.AddInParameter(dbCmd, "SendJson", DbType.AnsiString, json);
                     database.AddInParameter(dbCmd, "LogID", DbType.Int32, logID);
-                    int value = database.ExecuteNonQuery(dbCmd);
-                    return value;
+                    return database.ExecuteNonQuery(dbCmd);
                 }
             }
             catch (Exception ex)

@@ -467,9 +467,9 @@ namespace Torvoza.Kingshop.Dal.JDSafe
 
             columnNames = string.IsNullOrEmpty(columnNames) ? "*" : columnNames;
             string safeTableName = tableName == null ? null : tableName.Replace("]", "]]");
-            System.Text.StringBuilder cmdText = new StringBuilder();
+            StringBuilder cmdText = new StringBuilder();
             cmdText.AppendFormat("SELECT {0} FROM [{1}] WHERE 1=1 {2}", columnNames, safeTableName, where);
-            DataSet data = db.ExecuteDataSet(System.Data.CommandType.Text, cmdText.ToString());
+            DataSet data = db.ExecuteDataSet(CommandType.Text, cmdText.ToString());
             data.Tables[0].TableName = tableName;
             return data;
         }
